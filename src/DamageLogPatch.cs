@@ -48,8 +48,8 @@ namespace SulfurDamageNumbersMod
                 Plugin.Log.LogError("SULFUR Damage Numbers failed: " + ((createLog == null) ? "Unit.CreateDamageLog(float, float, DamageTypes, Hitmesh.Data, DamageSourceData)" : "Unit.ReceiveDamage(float, DamageSourceData, Hitmesh.Data, Vector3?)") + " was not found. No damage numbers will be shown.");
                 return;
             }
-            harmony.Patch(receiveDamage, new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamagePrefix", null), new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamagePostfix", null), null, new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamageFinalizer", null), null);
-            harmony.Patch(createLog, null, new HarmonyMethod(typeof(DamageLogPatch), "CreateDamageLogPostfix", null), null, null, null);
+            harmony.Patch(receiveDamage, new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamagePrefix", null), new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamagePostfix", null), null, new HarmonyMethod(typeof(DamageLogPatch), "ReceiveDamageFinalizer", null));
+            harmony.Patch(createLog, null, new HarmonyMethod(typeof(DamageLogPatch), "CreateDamageLogPostfix", null), null, null);
             _applied = true;
             Plugin.Log.LogInfo("SULFUR Damage Numbers patched Unit.ReceiveDamage and Unit.CreateDamageLog.");
         }
