@@ -251,6 +251,8 @@ namespace SulfurDamageNumbersMod.Tests
             Plugin.EnableCrowdingProtection.Value = false;
             S.Hit("grunt", 15);
             Assert.Equal(new[] { "12", "13", "15" }, Frame().Select(n => n.Text).OrderBy(t => t));
+            Plugin.MaxActiveNumbers.Value = 1;
+            Assert.Equal("15", Assert.Single(Frame()).Text);
         }
 
         [Fact]
