@@ -380,6 +380,8 @@ namespace SulfurDamageNumbersMod
             GameplayPhase phase = GameStateProbe.Read();
             if (phase == GameplayPhase.Loading)
             {
+                // Loading is outside Running too, so the overlay is hidden while it lasts.
+                SetScreenCanvasVisible(false);
                 // The first loading frame stops every view. Later loading frames only discard hits
                 // that keep arriving, so nothing queued during loading is shown afterwards.
                 if (!_clearedForLoading)

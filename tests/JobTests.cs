@@ -269,7 +269,9 @@ namespace SulfurDamageNumbersMod.Tests
             S.Game.gameState = GameState.Loading;
             Frame();
             S.Hit("grunt", 20);
-            Frame();
+            Plugin.DebugSpawnTestOnF8.Value = true;
+            Engine.PressKey(KeyCode.F8);
+            Assert.Empty(Frame(61));
             S.Game.gameState = GameState.Running;
             Assert.Empty(Frame());
         }
