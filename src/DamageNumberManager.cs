@@ -378,10 +378,11 @@ namespace SulfurDamageNumbersMod
                 ResolveActiveRenderMode() != RenderMode.Vanilla);
 
             GameplayPhase phase = GameStateProbe.Read();
+            // Outside the Running phase, loading included, the overlay is hidden. Outside loading,
+            // numbers keep ticking and expiring.
+            SetScreenCanvasVisible(phase == GameplayPhase.Running);
             if (phase == GameplayPhase.Loading)
             {
-                // Loading is outside Running too, so the overlay is hidden while it lasts.
-                SetScreenCanvasVisible(false);
                 // The first loading frame stops every view. Later loading frames only discard hits
                 // that keep arriving, so nothing queued during loading is shown afterwards.
                 if (!_clearedForLoading)
@@ -399,9 +400,6 @@ namespace SulfurDamageNumbersMod
             }
 
             _clearedForLoading = false;
-            // Outside the Running phase the overlay is hidden, but numbers keep ticking and
-            // expiring.
-            SetScreenCanvasVisible(phase == GameplayPhase.Running);
 
             // Flush comes before renderer selection and the caps, so this frame's spawns are
             // trimmed by a lowered MaxActiveNumbers setting or stopped by a renderer switch in the
