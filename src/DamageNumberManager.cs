@@ -191,7 +191,7 @@ namespace SulfurDamageNumbersMod
         private float _vanillaLineAtUnitScale;
 
         private Canvas _screenCanvas;
-        private readonly List<Vector2> _crowdingPositions = new List<Vector2>(256);
+        private readonly List<Vector2> _crowdingPositions = new List<Vector2>(HardMaxActiveNumbers);
 
         /// <summary>
         /// Starts at -1 so the first frame always builds the crowding list.
@@ -1479,7 +1479,7 @@ namespace SulfurDamageNumbersMod
         {
             EnsureFrameCounters();
 
-            int frameLimit = Mathf.Clamp(Plugin.MaxNumbersPerFrame.Value, 1, 256);
+            int frameLimit = Mathf.Clamp(Plugin.MaxNumbersPerFrame.Value, 1, HardMaxNumbersPerFrame);
 
             // Example: with a limit of 20, the 21st spawn in a frame is dropped and counted.
             if (_spawnedThisFrame >= frameLimit)
