@@ -157,7 +157,7 @@ namespace SulfurDamageNumbersMod
                 _label = LabelOpen + MultiplySign + bonus.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + LabelClose;
                 // An invisible copy of the label, with its gap mirrored, goes before the number.
                 // This balances the visible label after it, keeping the number itself centered.
-                _hiddenLabel = "<alpha=#00>" + _label + "<alpha=#FF><space=0.25em>";
+                _hiddenLabel = "<alpha=#00>" + _label + "<alpha=#FF>" + Gap;
                 _label = Gap + _label;
             }
 
